@@ -103,7 +103,7 @@ namespace ManagedCustomActions
                 // The value is in milliseconds, so the call gives up after 10 seconds rather than
                 // holding up uninstall.
                 service.Timeout = 10000;
-                service.Url = "https://www.vendor.example/ws/LicensingWebService.asmx";
+                service.Url = Properties.Settings.Default.ManagedCustomActions_LicensingWebService_LicensingWebService;
                 service.Deactivate(userName, certThumbprintHash);
             }
             catch (Exception ex)
