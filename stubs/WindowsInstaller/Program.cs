@@ -18,7 +18,7 @@ namespace WindowsInstaller
         private static readonly Dictionary<string, string> Properties = new Dictionary<string, string>();
         private static readonly Dictionary<int, string[]> Records = new Dictionary<int, string[]>();
         private static int _nextHandle = SessionHandle + 1;
-        private static readonly IntPtr Response = Marshal.AllocHGlobal(4 * 2 * IntPtr.Size);
+        private static readonly IntPtr Response = Marshal.AllocHGlobal(4 * FieldSize);
 
         /// <summary>
         /// Usage: WindowsInstaller.exe CustomActionName [PROPERTY=value ...]
