@@ -116,9 +116,10 @@ namespace ManagedCustomActions
                 // Append url and other switches if available
                 if (!String.IsNullOrEmpty(previewUrl))
                 {
-                    // DEMO_BIN follows the keyword unquoted, e.g. " INSTALLANDPREVIEW C:\x". A
-                    // value containing spaces arrives as several arguments.
-                    commandArgs = " INSTALLANDPREVIEW " + previewUrl;
+                    // DEMO_BIN follows the keyword in quotes, e.g. " INSTALLANDPREVIEW "C:\x y"",
+                    // so a value containing spaces arrives as one argument. A trailing backslash
+                    // is doubled so that it does not escape the closing quote.
+                    commandArgs = " INSTALLANDPREVIEW \"" + previewUrl + (previewUrl.EndsWith("\\") ? "\\" : "") + "\"";
                 }
             }
             if (!String.IsNullOrEmpty(commandFilePath))

@@ -94,7 +94,8 @@ namespace ManagedCustomActions.Tests
     }
 
     /// <summary>
-    /// The installed program is a script under DemoMate.exe's name that records its arguments.
+    /// The installed program is a script under DemoMate.exe's name that records its arguments,
+    /// one a line.
     /// </summary>
     public class LaunchTests : IDisposable
     {
@@ -106,7 +107,7 @@ namespace ManagedCustomActions.Tests
             Directory.CreateDirectory(_appFolder);
             _recorded = Path.Combine(_appFolder, "args.txt");
             var program = Path.Combine(_appFolder, "DemoMate.exe");
-            File.WriteAllText(program, "#!/bin/sh\necho \"$@\" > \"" + _recorded + "\"\n");
+            File.WriteAllText(program, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"" + _recorded + "\"\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + program + "\"").WaitForExit();
         }
 
@@ -119,10 +120,10 @@ namespace ManagedCustomActions.Tests
         [Fact]
         public void LaunchProgramStartsTheExeWithThePreviewArguments()
         {
-            var output = Run("LaunchPostInstallNotBootstrapped", "DEMO_BIN=/tmp/preview");
+            var output = Run("LaunchPostInstallNotBootstrapped", "DEMO_BIN=/tmp/Program Files/preview");
 
             Assert.Contains("Return value 0.", output);
-            Assert.Equal("INSTALLANDPREVIEW /tmp/preview", File.ReadAllText(_recorded).Trim());
+            Assert.Equal("INSTALLANDPREVIEW\n/tmp/Program Files/preview", File.ReadAllText(_recorded).Trim());
         }
 
         [Fact]
@@ -141,7 +142,7 @@ namespace ManagedCustomActions.Tests
             var output = Run("ExitToDemoMate", "ACTION=INSTALL", "ProductVersion=2.0", "DEMO_BIN=/tmp/preview");
 
             Assert.Contains("Return value 1603.", output);
-            Assert.Equal("INSTALLANDPREVIEW /tmp/preview", File.ReadAllText(_recorded).Trim());
+            Assert.Equal("INSTALLANDPREVIEW\n/tmp/preview", File.ReadAllText(_recorded).Trim());
         }
 
         [Theory]
