@@ -376,6 +376,7 @@ namespace ManagedCustomActions
         static void SetForegroundWindowByPid(int pid)
         {
             _enumProc = new EnumProc(TestPid);
+            _hWndDemoMate = IntPtr.Zero;
             EnumWindows(_enumProc, pid);
 
             if (_hWndDemoMate.Equals(IntPtr.Zero)) return;
