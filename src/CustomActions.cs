@@ -353,6 +353,7 @@ namespace ManagedCustomActions
 
             if (wait)
                 p.WaitForExit();
+            p.Dispose();
         }
 
         // Test whether hWnd belongs to pid
