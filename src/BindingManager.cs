@@ -188,10 +188,10 @@ namespace ManagedCustomActions
         /// </summary>
         private static string PrepCertThumbprint(string certThumbprint)
         {
-            var md5TickTockHash = HashCertThumbprint(certThumbprint);
+            var thumbprintHash = HashCertThumbprint(certThumbprint);
 
-            var tickTockBytes = Encoding.UTF8.GetBytes(md5TickTockHash);
-            return HttpServerUtility.UrlTokenEncode(tickTockBytes);
+            var thumbprintHashBytes = Encoding.UTF8.GetBytes(thumbprintHash);
+            return HttpServerUtility.UrlTokenEncode(thumbprintHashBytes);
         }
 
         /// <summary>
