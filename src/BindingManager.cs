@@ -36,7 +36,7 @@ namespace ManagedCustomActions
         [System.Runtime.InteropServices.DllImport("crypt32.dll", SetLastError = true)]
         private static extern IntPtr CertCreateSelfSignCertificate(IntPtr hProv,
                                                ref CERT_NAME_BLOB pSubjectIssuerBlob,
-                                               uint dwFlagsm,
+                                               uint dwFlags,
                                                ref CRYPT_KEY_PROV_INFO pKeyProvInfo,
                                                IntPtr pSignatureAlgorithm,
                                                IntPtr pStartTime,
