@@ -345,10 +345,9 @@ namespace ManagedCustomActions
             if (p == null)
                 return;
 
-            // Sleep for 0.5s to wait for 
-            Thread.Sleep(500);
             // The half-second pause gives the new process time to create a window before windows
             // are enumerated.
+            Thread.Sleep(500);
             SetForegroundWindowByPid(p.Id);
 
             if (wait)
